@@ -1,0 +1,6 @@
+namespace IxdaRen.GoodOldSockets.Internal
+{
+	internal interface IProxyMarker
+	{
+	}
+}
