@@ -111,7 +111,9 @@ namespace SocketPooling
 		{
 			try
 			{
-				if (_handlers[slot] != null)
+				// Read once, so a Release from another thread can't empty the slot before the invoke.
+				var handler = _handlers[slot];
+				if (handler != null)
 				{
 					// TEventArgs needs a public constructor taking one SocketAsyncEventArgs, or
 					// this throws and the exception is logged and rethrown.
@@ -132,7 +134,7 @@ namespace SocketPooling
 						sender = obj;
 					}
 
-					_handlers[slot].Invoke(sender, (TEventArgs)q);
+					handler.Invoke(sender, (TEventArgs)q);
 				}
 			}
 			catch (Exception e)

@@ -16,6 +16,17 @@ namespace SocketPooling.Tests
 		}
 	}
 
+	// Stands in for a Release on another thread while a completion is being dispatched.
+	public class ReleasingArgs : EventArgs
+	{
+		public static Action Releasing;
+
+		public ReleasingArgs(SocketAsyncEventArgs source)
+		{
+			Releasing();
+		}
+	}
+
 	internal class Proxy : IProxyTarget
 	{
 		private object _sender;
@@ -98,6 +109,15 @@ namespace SocketPooling.Tests
 			((EventHandler<SocketAsyncEventArgs>)slot)(new object(), new SocketAsyncEventArgs());
 			Assert.True(called);
 			Assert.Equal(0, oldCalls);
+
+			// A completion already under way when its slot is released still reaches its handler.
+			var racing = new SocketEventPool<ReleasingArgs>();
+			bool reached = false;
+			EventHandler<ReleasingArgs> handler = (s, e) => reached = true;
+			var racingSlot = (EventHandler<SocketAsyncEventArgs>)racing.Acquire(handler);
+			ReleasingArgs.Releasing = () => racing.Release(handler);
+			racingSlot(new object(), new SocketAsyncEventArgs());
+			Assert.True(reached);
 		}
 
 		[Fact]
