@@ -117,24 +117,23 @@ namespace SocketPooling
 				{
 					// TEventArgs needs a public constructor taking one SocketAsyncEventArgs, or
 					// this throws and the exception is logged and rethrown.
-					var q = Activator.CreateInstance(typeof(TEventArgs), BindingFlags.Instance | BindingFlags.Public, null, new object[]
+					var eventArgs = Activator.CreateInstance(typeof(TEventArgs), BindingFlags.Instance | BindingFlags.Public, null, new object[]
 					{
 						 args
 					}, null);
 					// A null sender throws here.
-					Type type = sender.GetType();
-					Type type2 = Resolve(type);
-					if (type2 != null)
+					Type proxyType = Resolve(sender.GetType());
+					if (proxyType != null)
 					{
 						// The proxy type needs a parameterless constructor, public or not. If it
 						// does not implement IProxyTarget, it is passed on unconfigured.
-						object obj = Activator.CreateInstance(type2, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, null, null);
-						var target = obj as IProxyTarget;
+						object proxy = Activator.CreateInstance(proxyType, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, null, null);
+						var target = proxy as IProxyTarget;
 						if (target != null) target.Apply(sender);
-						sender = obj;
+						sender = proxy;
 					}
 
-					handler.Invoke(sender, (TEventArgs)q);
+					handler.Invoke(sender, (TEventArgs)eventArgs);
 				}
 			}
 			catch (Exception e)
