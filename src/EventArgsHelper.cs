@@ -32,8 +32,7 @@ namespace SocketPooling
         protected static Type Resolve(Type sourceType)
         {
             Type type;
-            bool flag = ProxyTypes.TryGetValue(sourceType, out type);
-            return !flag ? null : type;
+            return ProxyTypes.TryGetValue(sourceType, out type) ? type : null;
         }
         /// <summary>
         /// Types match only by reference identity.
