@@ -21,9 +21,9 @@ namespace Example
 	{
 		private Socket _socket;
 
-		public void Apply(object p)
+		public void Apply(object sender)
 		{
-			_socket = (Socket)p;
+			_socket = (Socket)sender;
 		}
 
 		public object Fetch()

@@ -11,7 +11,7 @@ namespace SocketPooling
 		/// <summary>
 		/// Called to fix up event delegate with proper object instance.
 		/// </summary>
-		void Apply(Object p);
+		void Apply(Object sender);
 
 		object Fetch();
 	}

@@ -31,9 +31,9 @@ namespace SocketPooling.Tests
 	{
 		private object _sender;
 
-		public void Apply(object p)
+		public void Apply(object sender)
 		{
-			_sender = p;
+			_sender = sender;
 		}
 
 		public object Fetch()
